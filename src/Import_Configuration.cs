@@ -43,6 +43,7 @@ public class Import_Configuration : MonoBehaviour
     private string STOPBIT;
     private string PeriodSP;
     private bool delay;
+    private int C_req;
     private const int MAX_REQ = 100;
     // Start is called before the first frame update
     void Start()
@@ -66,14 +67,12 @@ public class Import_Configuration : MonoBehaviour
     /// <summary>
     /// First call with delay false parses the file and fills the form. If the table already holds
     /// requests it deletes them and returns with delay set; the next call then adds the imported
-    /// rows. C_req is a local, so on that second call it starts at zero and no rows are added
-    /// unless it is set again before the loop.
+    /// rows, C_req keeping their count between the two calls.
     /// </summary>
     public async void Parsing_data_Import()
     {
         
         int C = 0;
-        int C_req = 0;
 
         if (!delay)
         {

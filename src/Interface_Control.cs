@@ -95,7 +95,14 @@ public class Interface_Control : MonoBehaviour
     /// </summary>
     public MODBUS_TCP_REQ[] ARRAY_REQ = new MODBUS_TCP_REQ[MAX_REQ];
 
-
+    void Start()
+    {
+        // Each slot holds the values of up to 125 registers, the largest count the table accepts.
+        for (int i = 0; i < MAX_REQ; i++)
+        {
+            ARRAY_REQ[i].REGS = new List<int>(new int[125]);
+        }
+    }
 
     void Update()
     {
@@ -421,7 +428,13 @@ public class Interface_Control : MonoBehaviour
     public async void BTN_SAVE_SETTINGS()
     {
         ON_INFO_POPUP("Запись настроек...");
-        await Task.Delay(500);
+
+        // Polls every 100 ms until the TCP side reports success or failure, as
+        // BTN_SAVE_REQUESTS does.
+        while (TCP_CONTROL.STATE_UI != "INFO_SENDED" && TCP_CONTROL.STATE_UI != "INFO_NOT_SENDED")
+        {
+            await Task.Delay(MAX_REQ);
+        }
         if (TCP_CONTROL.STATE_UI == "INFO_SENDED")
         {
             INFO_POPUP_TEXT.text = "Настройки записаны";

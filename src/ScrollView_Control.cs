@@ -538,10 +538,10 @@ public class ScrollView_Control : MonoBehaviour
             Dropdown SET_ATTEMPT = SET_ATTEMPT_OBJ.transform.GetComponent<Dropdown>();
             SET_ATTEMPT_OBJ.GetComponent<RawImage>().color = Color_cell;
             // The dropdown index is 0-based and the attempt count is 1-based. ARRAY_REQ keeps the
-            // raw index as text.
+            // count as text, as the import reads it.
             InterFaceControl.ARRAY_REQ[i].SET_ATTEMPT = SET_ATTEMPT.value+1;
 
-            ARRAY_REQ[i].SET_ATTEMPT = SET_ATTEMPT.value.ToString();
+            ARRAY_REQ[i].SET_ATTEMPT = (SET_ATTEMPT.value+1).ToString();
 
             GameObject SET_TIMEOUT_OBJ = REQ_.transform.Find("TIMEOUT").gameObject;
             Dropdown SET_TIMEOUT = SET_TIMEOUT_OBJ.transform.GetComponent<Dropdown>();

@@ -197,11 +197,11 @@ public class TCP_Control : MonoBehaviour
                 InterFaceControl.IP = data_rx[10].ToString() + "." + data_rx[12].ToString() + "." + data_rx[14].ToString() + "." + data_rx[16].ToString();
                 InterFaceControl.MASK = data_rx[18].ToString() + "." + data_rx[20].ToString() + "." + data_rx[22].ToString() + "." + data_rx[24].ToString();
                 InterFaceControl.GATEWAY = data_rx[26].ToString() + "." + data_rx[28].ToString() + "." + data_rx[30].ToString() + "." + data_rx[32].ToString();
-                // This reads the bytes at 31..34, overlapping the gateway bytes above, as a 32-bit
-                // value. For example, bytes 00 00 25 80 give 9600.
-                InterFaceControl.SPEED = ((data_rx[31] << 24) + (data_rx[32] << 16) + (data_rx[33] << 8) + (data_rx[34])).ToString();
-                InterFaceControl.PARITY = ((data_rx[35] << 8) + (data_rx[36])).ToString();
-                InterFaceControl.STOP_BIT = ((data_rx[37] << 8) + (data_rx[38])).ToString();
+                // Registers 12 to 15 hold speed, stop bits, parity and period, in the order
+                // Settings_Control writes them. For example, bytes 25 80 give 9600.
+                InterFaceControl.SPEED = ((data_rx[33] << 8) + (data_rx[34])).ToString();
+                InterFaceControl.STOP_BIT = ((data_rx[35] << 8) + (data_rx[36])).ToString();
+                InterFaceControl.PARITY = ((data_rx[37] << 8) + (data_rx[38])).ToString();
                 InterFaceControl.PERIOD_SP = ((data_rx[39] << 8) + (data_rx[40])).ToString();
 
                 RECV_COMMAND_TCP = "INFO_RECIEVED";
@@ -306,13 +306,12 @@ public class TCP_Control : MonoBehaviour
 
             if (SEND_COMMAND_TCP == "RECV_INPUT_BUF")
             {
+                c_input_buff = 0;
                 while (c_input_buff < 100)
                 {
                     // Page C_INPUT fills INPUT_BUFF from index C_INPUT*100; for example, page 3
                     // fills indices 300..399.
                     INPUT_BUFF[c_input_buff + C_INPUT * 100] = (data_rx[(c_input_buff * 2) + 9] << 8) | data_rx[(c_input_buff * 2) + 10];
-                    // c_input_buff is not reset between pages 0..7, so after the first page this
-                    // loop does not run again until C_INPUT passes 7.
                     c_input_buff++;
                 }
 
@@ -327,11 +326,11 @@ public class TCP_Control : MonoBehaviour
 
             if (SEND_COMMAND_TCP == "RECV_OUTPUT_BUF")
             {
+                c_output_buff = 0;
                 while (c_output_buff < 100)
                 {
-                    // Writes indices 0..99 only and does not offset by page the way the input
-                    // branch does.
-                    OUTPUT_BUFF[c_output_buff] = (data_rx[(c_output_buff * 2) + 9] << 8) | data_rx[(c_output_buff * 2) + 10];
+                    // Page C_OUTPUT fills OUTPUT_BUFF from index C_OUTPUT*100, as the input branch does.
+                    OUTPUT_BUFF[c_output_buff + C_OUTPUT * 100] = (data_rx[(c_output_buff * 2) + 9] << 8) | data_rx[(c_output_buff * 2) + 10];
                     c_output_buff++;
                 }
 
@@ -617,16 +616,23 @@ public class TCP_Control : MonoBehaviour
                 {
                     STATE_UI = "SEND_INFO";
                     SEND_INFO();
-                    Send_ModbusTCP_Client();
+                    // SEND_INFO clears SEND_COMMAND_TCP when the settings check fails, so nothing
+                    // is sent in that case.
+                    if (SEND_COMMAND_TCP == "SEND_INFO")
+                    {
+                        Send_ModbusTCP_Client();
+                    }
                     return;
                 }
                 else
                 {
-                    // SEND_INFO may have cancelled itself on a settings error, in which case this
-                    // branch is never reached.
                     if (RECV_COMMAND_TCP != "INFO_SENDED")
                     {
                         STATE_UI = "INFO_NOT_SENDED";
+                    }
+                    else
+                    {
+                        STATE_UI = "INFO_SENDED";
                     }
 
                     //RESET
@@ -935,6 +941,7 @@ public class TCP_Control : MonoBehaviour
         {
             SEND_COMMAND_TCP = "";
             CMD_SEND_INFO = false;
+            STATE_UI = "INFO_NOT_SENDED";
             return;
         }
 
