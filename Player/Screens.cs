@@ -148,7 +148,7 @@ namespace Player
         private static GameObject Node(string name, Transform parent)
         {
             var node = new GameObject(name);
-            node.transform.SetParent(parent);
+            node.transform.SetParent(parent, true);
             return node;
         }
 

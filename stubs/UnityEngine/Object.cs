@@ -47,7 +47,7 @@ namespace UnityEngine
             }
             foreach (Transform child in source.transform.children)
             {
-                Copy(child.gameObject, map).transform.SetParent(copy.transform);
+                Copy(child.gameObject, map).transform.SetParent(copy.transform, true);
             }
             return copy;
         }
@@ -55,7 +55,7 @@ namespace UnityEngine
         /// <summary>Takes effect at the end of the frame.</summary>
         public static void Destroy(Object obj)
         {
-            PlayerLoop.destroyed.Add((obj as Component)?.gameObject ?? (GameObject)obj);
+            PlayerLoop.destroyed.Add((GameObject)obj);
         }
     }
 
@@ -166,11 +166,6 @@ namespace UnityEngine
             return children.Find(child => child.name == n);
         }
 
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (parent == null) SceneManager.roots.Remove(gameObject);
@@ -182,12 +177,11 @@ namespace UnityEngine
 
         public int GetSiblingIndex()
         {
-            return parent == null ? SceneManager.roots.IndexOf(gameObject) : parent.children.IndexOf(this);
+            return parent.children.IndexOf(this);
         }
 
         public void SetSiblingIndex(int index)
         {
-            if (parent == null) return;
             parent.children.Remove(this);
             parent.children.Insert(Math.Clamp(index, 0, parent.children.Count), this);
         }

@@ -74,7 +74,7 @@ namespace UnityEngine
                 context.Pump();
                 foreach (GameObject gone in destroyed)
                 {
-                    gone.transform.SetParent(null);
+                    gone.transform.SetParent(null, true);
                     SceneManager.roots.Remove(gone);
                     gone.MarkDestroyed();
                 }
