@@ -12,12 +12,12 @@ namespace Configurator.Tests
     {
         private const string Popup = "INFO_POPUP/Text";
 
-        /// <summary>Reads the device info, then confirms the service password the device's ids give.</summary>
-        private static void Unlock(Session s)
+        /// <summary>Reads the device info, then confirms a password: by default the service password the device's ids give.</summary>
+        private static void Unlock(Session s, string password = null)
         {
             s.Do("click Get_info");
             Assert.True(s.Until(() => s.Text("ID_3") != ""));
-            uint password = new[] { "ID_1", "ID_2", "ID_3" }.Select(id => uint.Parse(s.Text(id)) >> 24).Aggregate((a, b) => a + b);
+            password ??= new[] { "ID_1", "ID_2", "ID_3" }.Select(id => uint.Parse(s.Text(id)) >> 24).Aggregate((a, b) => a + b).ToString();
             s.Do("type Password " + password);
             s.Do("click Confirm");
             s.Do("wait 0.1");
@@ -58,11 +58,7 @@ namespace Configurator.Tests
         {
             using var s = new Session();
             s.OpenFirmware();
-            s.Do("click Get_info");
-            Assert.True(s.Until(() => s.Text("ID_3") != ""));
-            s.Do("type Password 1");
-            s.Do("click Confirm");
-            s.Do("wait 0.1");
+            Unlock(s, "1");
             Assert.StartsWith("refused", s.Do("type Device_Name X"));
 
             Unlock(s);
