@@ -138,6 +138,11 @@ public class Firmware_Loader : MonoBehaviour
    
         void Create_ModbusTCP_Client()
     {
+        // A client left from a connect that did not connect is closed before it is replaced.
+        if (FW_TCP_CLIENT != null)
+        {
+            FW_TCP_CLIENT.Close();
+        }
         FW_TCP_CLIENT = new TcpClient();
         
     }
@@ -359,8 +364,19 @@ public async void TCP_Client_Active()
         if(CMD_SEND_SET_INFO == true)
         {
            
-
-            Parsing_Info_Data();
+            // Fields that do not parse, or no info read yet, end the command before anything is
+            // cleared or written on the device.
+            try
+            {
+                Parsing_Info_Data();
+            }
+            catch
+            {
+                CMD_SEND_SET_INFO = false;
+                STATE_SEND_INFO = "";
+                STATE_UI = "MEM_INFO_NOT_WRITED";
+                return;
+            }
         
             if (STATE_SEND_INFO=="")
             {
@@ -510,7 +526,8 @@ public async void TCP_Client_Active()
                Send_ModbusTCP_Client();
                STATE_SEND_APP = "READY_SEND_APP";
                STATE = "CONNECT";
-               fw_len_tx = 256;
+               // The first block is the whole file where the file is shorter than one block.
+               fw_len_tx = Math.Min(256, fw_lenght);
                value_count_tx_app = 0;
                flag_recv_ok = false;
                percent_fw_load = 0;
@@ -639,7 +656,8 @@ public async void TCP_Client_Active()
         {
             STATE = "CONNECT";
         }
-    if (STATE == "ERROR")
+    // A reply that never came is handled as an error, so the next ticks connect again.
+    if (STATE == "ERROR" || STATE == "ERROR_TIMEOUT_RX")
         {
 
 
@@ -750,7 +768,7 @@ public async void TCP_Client_Active()
         string data = firmwareControl.InputField_Device_Name.text;
         if(data.Length>20)
         {
-            return;
+            throw new FormatException("Device_Name");
         }
          while (data.Length<20)
         {
@@ -764,7 +782,7 @@ public async void TCP_Client_Active()
 
         if(firmwareControl.InputField_MAC.text.Length > 23)
         {
-            return;
+            throw new FormatException("MAC");
         }
         string[] hexByte = firmwareControl.InputField_MAC.text.Split('.');
         byte[] byteBuffer = new byte[hexByte.Length];
@@ -775,7 +793,7 @@ public async void TCP_Client_Active()
 
        if(firmwareControl.InputField_REV_APP.text.Length > 7)
         {
-            return;
+            throw new FormatException("REV_APP");
         }
         string[] hexByte_1 = firmwareControl.InputField_REV_APP.text.Split('.');
         byte[] byteBuffer_1 = new byte[hexByte_1.Length];
@@ -786,7 +804,7 @@ public async void TCP_Client_Active()
 
          if(firmwareControl.InputField_REV_BOOT.text.Length > 7)
         {
-            return;
+            throw new FormatException("REV_BOOT");
         }
         string[] hexByte_2 = firmwareControl.InputField_REV_BOOT.text.Split('.');
         byte[] byteBuffer_2 = new byte[hexByte_2.Length];

@@ -108,33 +108,40 @@ public class Import_Configuration : MonoBehaviour
                     STOPBIT = Config_data[5].Substring(15);
                     PeriodSP = Config_data[6].Substring(15);
 
-                    // Request rows start at line 10 and the count assumes 11 non-request lines in
-                    // all. With seven settings lines and a trailing empty line, a file with 15
-                    // lines gives 4 rows.
-                    C_req = Config_data.Length - 11;
+                    // Request rows start at line 10, after seven settings lines and three more.
+                    // A file of 14 lines gives 4 rows, whether or not it ends in a newline.
+                    C_req = Config_data.Length - 10;
                     int C_lines = C_req;
                     for (C = 0; C < C_lines; C++)
                     {
-                        // Fully empty CSV rows of eight commas are subtracted from the count, so
-                        // they are only dropped correctly when they sit at the end of the list.
-                        if(Config_data[10+C] == ",,,,,,,,")
+                        // Fully empty CSV rows of eight commas, and the empty line after a
+                        // trailing newline, are subtracted from the count.
+                        if(Config_data[10+C] == ",,,,,,,," || Config_data[10+C] == "")
                         {
                             C_req--;
                         }
                     }
+                    int C_line = 10;
                     for (C = 0; C < C_req; C++)
                     {
+                        // Empty rows are stepped over wherever they stand in the list.
+                        while (Config_data[C_line] == ",,,,,,,," || Config_data[C_line] == "")
+                        {
+                            C_line++;
+                        }
                         // Column 0 is ignored; columns 1 to 7 are address, function code, first
                         // register, register count, attempts, timeout and buffer mode.
-                        string[] param_field = Config_data[10 + C].Split(',');
+                        string[] param_field = Config_data[C_line].Split(',');
+                        C_line++;
                         ARRAY_req[C].ADR = param_field[1];
                         ARRAY_req[C].ADR_FIRST_REG = param_field[3];
                         ARRAY_req[C].NUMBER_REG = param_field[4];
                         ARRAY_req[C].SET_ATTEMPT = param_field[5];
                         ARRAY_req[C].FC = param_field[2];
                         ARRAY_req[C].SET_TIMEOUT = param_field[6];
-                        // Any buffer-mode word other than SAVE or DELETE leaves CLEAR_BUFF as it
-                        // was, which then makes the later int.Parse fail for a fresh entry.
+                        // SAVE and DELETE are actions 0 and 1; any other word, or none, is action
+                        // 2, which has no word of its own.
+                        ARRAY_req[C].CLEAR_BUFF = "2";
                         if (param_field[7] == "SAVE")
                         {
                             ARRAY_req[C].CLEAR_BUFF = "0";
@@ -147,11 +154,11 @@ public class Import_Configuration : MonoBehaviour
                 }
                 catch (Exception e)
                 {
+                    // A file that does not parse leaves the form and the table as they are.
+                    return;
                 }
 
 
-            // This runs even after a parse error, so values from the previous import or null
-            // remain in the fields.
             InterFaceControl.InputField_IP.text = IP;
             InterFaceControl.InputField_MASK.text = MASK;
             InterFaceControl.InputField_GATEWAY.text = GATEWAY;

@@ -119,9 +119,9 @@ public class Interface_Control : MonoBehaviour
             REQ_RECIEVED = false;
         }
 
-        // Starts a search while connected with nothing asked for or received yet; it is checked
-        // every frame, so it can start again while a search is still running.
-        if (!SETTINGS_RECIEVED && !REQ_RECIEVED && !NEED_SETINGS && !NEED_REQ && TCP_CONTROL.STATE == "CONNECT")
+        // Starts a search while connected with nothing asked for or received yet. The settings
+        // request still on its way, or its answer not yet taken below, keeps a second one back.
+        if (!SETTINGS_RECIEVED && !REQ_RECIEVED && !NEED_SETINGS && !NEED_REQ && TCP_CONTROL.STATE == "CONNECT" && !TCP_CONTROL.CMD_RECV_INFO && TCP_CONTROL.STATE_UI != "INFO_RECIEVED")
         {
             SEARCH_DEVICE();
         }

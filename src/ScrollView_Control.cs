@@ -46,8 +46,8 @@ public class ScrollView_Control : MonoBehaviour
         scrollview_transform = scrollview.transform;
 
 
-        DATA_INPUT = 8192;
-        DATA_OUTPUT = DATA_INPUT + 4096;
+        DATA_INPUT = 45000;
+        DATA_OUTPUT = 46000;
 
         COUNT_REG_INPUT = 0;
         COUNT_REG_OUTPUT = 0;
@@ -58,22 +58,19 @@ public class ScrollView_Control : MonoBehaviour
         Update_MEM();
     }
     /// <summary>
-    /// Builds the register dropdown for row i once. When it already has options it is left alone,
-    /// so changing the first register or count later does not rebuild the list. Bit functions get
-    /// one option per 16 bits, rounded up, in the same way GET_MEM_MAP counts words.
+    /// Builds the register dropdown for row i, and builds it anew when the number of words it
+    /// needs has changed since. Bit functions get one option per 16 bits, rounded up, in the same
+    /// way GET_MEM_MAP counts words.
     /// </summary>
     public void CREATE_REGS_FIELDS(int i, int FC, int COUNT_REG)
     {
         childCount = content.transform.childCount;
         REQ = content.transform.GetChild(i).gameObject;
         DropDown_REGS = REQ.transform.GetChild(10).GetComponent<Dropdown>();
-        // Runs before the early return, so a first register text that does not parse throws even
-        // when the list already exists.
+        // Child 9 holds the memory address that Update_MEM has just written.
         int ADR_FIRST_REG = int.Parse(REQ.transform.GetChild(9).GetChild(0).GetComponent<Text>().text);
         
         {
-            if (DropDown_REGS.options.Count > 0) return;
-
             Int32 COUNT_INDEX = 0;
             switch (FC)
             {
@@ -90,6 +87,10 @@ public class ScrollView_Control : MonoBehaviour
                         break;
                     }
             }
+
+            // A list that already holds as many options as words is kept; any other is rebuilt.
+            if (DropDown_REGS.options.Count == COUNT_REG) return;
+            DropDown_REGS.options.Clear();
 
             while (COUNT_INDEX < COUNT_REG)
             {
@@ -240,14 +241,13 @@ public class ScrollView_Control : MonoBehaviour
 
             InputField COUNT_REG_REQ = REQ_.transform.Find("COUNT_REG").gameObject.transform.Find("INPUTFIELD_COUNT_REG").GetComponent<InputField>();
             
-            // An empty count field stops the whole pass, not just this row. Rows below it keep the
-            // address and register list they last had until the field is filled.
-            if(COUNT_REG_REQ.text == "")
+            // An empty or unfinished count field, such as a lone minus sign, stops the whole pass,
+            // not just this row. Rows below it keep the address and register list they last had
+            // until the field holds a number.
+            if(!int.TryParse(COUNT_REG_REQ.text, out COUNT_))
             {
                 break;
             }
-
-            COUNT_ = int.Parse(COUNT_REG_REQ.text.ToString());
 
             Text ADR_MEM_TEXT = REQ_.transform.Find("ADR_MEM").gameObject.transform.Find("INPUTFIELD_ADR_MEM").GetComponent<Text>();
             ADR_MEM_TEXT.text = GET_MEM_MAP(FC_, COUNT_).ToString();
@@ -258,8 +258,7 @@ public class ScrollView_Control : MonoBehaviour
             FILL_DATA_REGS(i, FC_, COUNT_);
         }
         // Both counters go back to these bases after each pass, so the next frame hands out the
-        // same addresses again. They start from 8192 and 12288 only on the first frame after
-        // Start.
+        // same addresses again.
         DATA_INPUT = 45000;
         DATA_OUTPUT = 46000;
     }
@@ -559,12 +558,12 @@ public class ScrollView_Control : MonoBehaviour
             GameObject CLEAR_BUFF_OBJ = REQ_.transform.Find("ACTION_CONNECT").gameObject;
             Dropdown CLEAR_BUFF = CLEAR_BUFF_OBJ.transform.GetComponent<Dropdown>();
             CLEAR_BUFF_OBJ.GetComponent<RawImage>().color = Color_cell;
-            // ARRAY_REQ only gets text for options 0 and 1. For option 2 it keeps its previous
-            // text.
+            // Options 0 and 1 have a word in ARRAY_REQ; option 2 has none and leaves it empty.
             InterFaceControl.ARRAY_REQ[i].CLEAR_BUFF = (byte)CLEAR_BUFF.value;
 
             if (CLEAR_BUFF.value == 0) { ARRAY_REQ[i].CLEAR_BUFF = "SAVE"; }
             if (CLEAR_BUFF.value == 1) { ARRAY_REQ[i].CLEAR_BUFF = "DELETE"; }
+            if (CLEAR_BUFF.value == 2) { ARRAY_REQ[i].CLEAR_BUFF = ""; }
 
             // Resets the state, so status labels for this row show nothing new until the poller
             // sets it.

@@ -78,17 +78,22 @@ public class TCP_Control : MonoBehaviour
     //ACTION
     private void Create_ModbusTCP_Client()
     {
+        // A client left from a connect that did not connect is closed before it is replaced.
+        if (TCP_CLIENT != null)
+        {
+            TCP_CLIENT.Close();
+        }
         TCP_CLIENT = new TcpClient();
     }
 
     private void Close_ModbusTCP_Client()
     {
-        // Either object may be null if no connection was ever made, and any exception is swallowed
-        // so that STATE is always reset.
+        // Either object may be null if no connection was ever made, so each is closed only where it
+        // exists; any exception is swallowed so that STATE is always reset.
         try
         {
-            TCP_CLIENT_stream.Close();
-            TCP_CLIENT.Close();
+            TCP_CLIENT_stream?.Close();
+            TCP_CLIENT?.Close();
         }
         catch
         {
@@ -173,9 +178,19 @@ public class TCP_Control : MonoBehaviour
             LEN_ARRAY = data_rx.Length;
 
             Array.Clear(data_rx,0, LEN_ARRAY);
-            // Takes a single Read and assumes the whole reply arrived in it. A reply split across
-            // TCP segments is parsed with its missing bytes still zero from the Array.Clear.
             LEN_MESSAGE_RX = TCP_CLIENT_stream.Read(data_rx, 0, LEN_ARRAY);
+            // A reply split across TCP segments is read on until the 6 + length bytes that its
+            // MBAP header names are in; a closed connection ends it as an error.
+            while (LEN_MESSAGE_RX < 6 + ((data_rx[4] << 8) | data_rx[5]))
+            {
+                int LEN_PART = TCP_CLIENT_stream.Read(data_rx, LEN_MESSAGE_RX, LEN_ARRAY - LEN_MESSAGE_RX);
+                if (LEN_PART == 0)
+                {
+                    STATE = "ERROR";
+                    return;
+                }
+                LEN_MESSAGE_RX += LEN_PART;
+            }
 
             //TEST_OBRABOTKI_INFO
             if (SEND_COMMAND_TCP == "SEND_INFO")
@@ -707,7 +722,8 @@ public class TCP_Control : MonoBehaviour
             STATE = "CONNECT";
         }
 
-        if (STATE == "ERROR")
+        // A reply that never came is handled as an error, so the next ticks connect again.
+        if (STATE == "ERROR" || STATE == "ERROR_TIMEOUT_RX")
         {
             // This clears stale reply bytes so the next parse cannot pick up data from the failed
             // exchange.

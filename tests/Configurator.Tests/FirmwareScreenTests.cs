@@ -39,6 +39,17 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void A_device_that_never_answers_is_told_as_a_failed_read()
+        {
+            using var s = new Session();
+            s.ReplaceDevice();
+            s.OpenFirmware();
+            s.Do("click Get_info");
+
+            Assert.True(s.Until(() => s.Text(Popup) == "Ошибка чтения конфигурации", 60, 0));
+        }
+
+        [Fact]
         public void Get_info_fills_the_fields_and_tells_it()
         {
             using var s = new Session();
@@ -86,6 +97,21 @@ namespace Configurator.Tests
             s.Do("click Get_info");
             Assert.True(s.Until(() => s.Text(Popup) == "Конфигурация считана успешно"));
             Assert.Equal(new[] { "BOX-7", "2.0.94.16.32.49", "1.3.0.0", "1.0.0.4" }, new[] { s.Text("Device_Name").TrimEnd(), s.Text("MAC"), s.Text("REV_APP"), s.Text("REV_BOOT") });
+        }
+
+        [Fact]
+        public void Write_info_before_a_read_or_with_an_overlong_name_is_told_as_failed_and_the_loader_goes_on()
+        {
+            using var s = new Session();
+            s.OpenFirmware();
+            s.Do("click Write_info");
+            Assert.True(s.Until(() => s.Text(Popup) == "Ошибка записи конфигурации"));
+
+            Unlock(s);
+            s.Do("type Device_Name " + new string('X', 21));
+            s.Do("click Write_info");
+            Assert.True(s.Until(() => s.Text(Popup) == "Ошибка записи конфигурации"));
+            Assert.Equal("GW-STUB", Encoding.ASCII.GetString(s.Device.Info, 44, 20).TrimEnd());
         }
 
         [Fact]

@@ -1,5 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Player;
 using UnityEngine;
 using UnityEngine.UI;
@@ -36,6 +39,20 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void A_device_that_never_answers_is_let_go_and_connected_again()
+        {
+            using var s = new Session();
+            TcpListener silent = s.ReplaceDevice();
+            s.Get<TCP_Control>("Controller").Period_call = 0.05f;
+            s.Do("type IP 127.0.0.1");
+            s.Do("click Connect");
+            Assert.True(s.Until(() => silent.Pending()));
+            using TcpClient first = silent.AcceptTcpClient();
+
+            Assert.True(s.Until(() => silent.Pending(), 60, 0));
+        }
+
+        [Fact]
         public void Search_on_connect_fills_the_settings_and_the_table()
         {
             using var s = new Session(OneRow.Concat(new[] { "47005=255", "47012=19200", "47013=2", "47014=3", "47015=500" }).ToArray());
@@ -57,6 +74,31 @@ namespace Configurator.Tests
             Assert.Equal("3", s.Caption(Row(0, "COUNT_ATTEMPT")));
             Assert.Equal("500", s.Caption(Row(0, "TIMEOUT")));
             Assert.Equal("DELETE", s.Caption(Row(0, "ACTION_CONNECT")));
+            Assert.Single(s.Log.ToString().Split('\n'), line => line.Contains("read 16 registers from 47000"));
+        }
+
+        [Fact]
+        public void Settings_that_come_in_two_parts_are_read_whole()
+        {
+            using var s = new Session();
+            TcpListener device = s.ReplaceDevice();
+            // The settings block: 127.0.0.1, 255.0.0.0, 127.0.0.1, 19200, one stop bit, parity 1, period 500.
+            byte[] reply = { 0, 0, 0, 0, 0, 35, 0xFF, 3, 32, 0, 127, 0, 0, 0, 0, 0, 1, 0, 255, 0, 0, 0, 0, 0, 0,
+                0, 127, 0, 0, 0, 0, 0, 1, 0x4B, 0x00, 0, 1, 0, 1, 0x01, 0xF4 };
+            Task.Run(() =>
+            {
+                using TcpClient client = device.AcceptTcpClient();
+                client.GetStream().ReadExactly(new byte[12]);
+                client.GetStream().Write(reply, 0, 20);
+                Thread.Sleep(300);
+                client.GetStream().Write(reply, 20, reply.Length - 20);
+            });
+            s.Get<TCP_Control>("Controller").Period_call = 0.05f;
+            s.Do("type IP 127.0.0.1");
+            s.Do("click Connect");
+
+            Assert.True(s.Until(() => s.Caption("ModBus_RTU_Group/Dropdown_SPEED") == "19200"));
+            Assert.Equal("500", s.Caption("ModBus_RTU_Group/Dropdown_PERIOD"));
         }
 
         [Fact]
@@ -78,6 +120,21 @@ namespace Configurator.Tests
             Assert.Equal("45000 = 123", s.Get<Dropdown>(Row(0, "REGS")).options[0].text);
             Assert.Equal(new[] { "45100 = 7", "45101 = 8" }, s.Get<Dropdown>(Row(1, "REGS")).options.Select(o => o.text));
             Assert.Equal("46000 = 4", s.Get<Dropdown>(Row(2, "REGS")).options[0].text);
+        }
+
+        [Fact]
+        public void Typing_a_count_rebuilds_the_register_list_and_an_unfinished_one_moves_no_address()
+        {
+            using var s = new Session(OneRow);
+            s.Connect();
+            s.Do("click Add");
+            s.Do("type " + Row(1, "COUNT_REG/INPUTFIELD_COUNT_REG") + " -");
+            s.Do("wait 0.2");
+            Assert.Equal("45000", s.Text(Row(0, "ADR_MEM/INPUTFIELD_ADR_MEM")));
+
+            s.Do("type " + Row(0, "COUNT_REG/INPUTFIELD_COUNT_REG") + " 3");
+            s.Do("wait 0.2");
+            Assert.Equal(3, s.Get<Dropdown>(Row(0, "REGS")).options.Count);
         }
 
         [Fact]
@@ -228,6 +285,22 @@ namespace Configurator.Tests
             Assert.Equal(new[] { "5", "6" }, new[] { s.Text(Row(0, "ADR/INPUTFIELD_ADR_REQ")), s.Text(Row(1, "ADR/INPUTFIELD_ADR_REQ")) });
             Assert.Equal("3", s.Caption(Row(0, "COUNT_ATTEMPT")));
             Assert.Equal("16", s.Caption(Row(1, "FC")));
+        }
+
+        [Fact]
+        public void Import_steps_over_empty_rows_and_takes_a_last_row_with_no_newline_and_no_action_word()
+        {
+            using var s = new Session();
+            s.Connect();
+            File.WriteAllText(Path.Combine(s.Folder, "config.csv"), "IP,127.0.0.1\nMASK,255.0.0.0\nGATEWAY,127.0.0.1\nRS485 SPEED,9600\n" +
+                "RS485 PARITY,NONE\nRS485 STOP BIT,1\nPERIOD/TIMEOUT,100\nREV,\nREQUEST TABLE,\n#,ADR,FC,ADR FIRST REG,NUMBER REG,COUNT ATTEMPT,TIMEOUT,ACTION DATA,ADR FIRST REG TCP\n" +
+                "1,5,3,10,2,3,500,SAVE,45000\n,,,,,,,,\n2,6,16,10,1,3,500,,46000");
+            s.Do("click Import");
+            s.Do("wait 0.5");
+
+            Assert.Equal(2, Commands.Find("Table/Content").transform.childCount);
+            Assert.Equal("6", s.Text(Row(1, "ADR/INPUTFIELD_ADR_REQ")));
+            Assert.Equal("DEFAULT", s.Caption(Row(1, "ACTION_CONNECT")));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Device;
 using Player;
@@ -21,10 +23,15 @@ namespace Configurator.Tests
         public readonly Gateway Device;
         public readonly string Folder = Directory.CreateTempSubdirectory("configurator").FullName;
         private readonly string previousFolder = Environment.CurrentDirectory;
+        private readonly TextWriter previousOut = Console.Out;
+        /// <summary>What was printed meanwhile: the device stand-in's line for each request it served.</summary>
+        public readonly StringWriter Log = new StringWriter();
+        private TcpListener replacement;
 
         public Session(params string[] presets)
         {
             Environment.CurrentDirectory = Folder;
+            Console.SetOut(TextWriter.Synchronized(Log));
             Screens.Register("127.0.0.1");
             SceneManager.LoadScene("Main");
             PlayerLoop.Frame();
@@ -63,16 +70,25 @@ namespace Configurator.Tests
             return Commands.Find(path)?.activeInHierarchy == true;
         }
 
-        /// <summary>Steps the loop until the condition holds, for at most the given time.</summary>
-        public bool Until(Func<bool> condition, double seconds = 20)
+        /// <summary>Steps the loop until the condition holds, for at most the given time; a pause of 0 runs frames back to back.</summary>
+        public bool Until(Func<bool> condition, double seconds = 20, int pause = PlayerLoop.FrameMilliseconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < end)
             {
                 PlayerLoop.Frame();
-                Thread.Sleep(PlayerLoop.FrameMilliseconds);
+                Thread.Sleep(pause);
             }
             return condition();
+        }
+
+        /// <summary>Stops the device stand-in and listens on its port in its place until the session ends.</summary>
+        public TcpListener ReplaceDevice()
+        {
+            Device.Stop();
+            replacement = new TcpListener(IPAddress.Loopback, Gateway.Port);
+            replacement.Start();
+            return replacement;
         }
 
         /// <summary>Connects at the typed address and waits for the device search to end.</summary>
@@ -94,6 +110,8 @@ namespace Configurator.Tests
         public void Dispose()
         {
             Device.Stop();
+            replacement?.Stop();
+            Console.SetOut(previousOut);
             Environment.CurrentDirectory = previousFolder;
             Directory.Delete(Folder, true);
         }
