@@ -101,6 +101,11 @@ namespace Device
                 {
                     return;
                 }
+                catch (InvalidOperationException)
+                {
+                    // Stopped before this thread first listened.
+                    return;
+                }
                 // Closed with a reset, so that no closed connection holds the port for the next start.
                 client.LingerState = new LingerOption(true, 0);
                 lock (clients)

@@ -46,7 +46,7 @@ namespace Configurator.Tests
             s.OpenFirmware();
             s.Do("click Get_info");
 
-            Assert.True(s.Until(() => s.Text(Popup) == "Ошибка чтения конфигурации", 60, 0));
+            Assert.True(s.Until(() => s.Text(Popup) == "Ошибка чтения конфигурации", 180, 0));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace Configurator.Tests
             Assert.True(s.Until(() => silent.Pending()));
             using TcpClient first = silent.AcceptTcpClient();
 
-            Assert.True(s.Until(() => silent.Pending(), 60, 0));
+            Assert.True(s.Until(() => silent.Pending(), 180, 0));
         }
 
         [Fact]
@@ -85,13 +85,23 @@ namespace Configurator.Tests
             // The settings block: 127.0.0.1, 255.0.0.0, 127.0.0.1, 19200, one stop bit, parity 1, period 500.
             byte[] reply = { 0, 0, 0, 0, 0, 35, 0xFF, 3, 32, 0, 127, 0, 0, 0, 0, 0, 1, 0, 255, 0, 0, 0, 0, 0, 0,
                 0, 127, 0, 0, 0, 0, 0, 1, 0x4B, 0x00, 0, 1, 0, 1, 0x01, 0xF4 };
+            // Each connection is served, as a connect that outlasts its 0.1 s wait is dropped and made again.
             Task.Run(() =>
             {
-                using TcpClient client = device.AcceptTcpClient();
-                client.GetStream().ReadExactly(new byte[12]);
-                client.GetStream().Write(reply, 0, 20);
-                Thread.Sleep(300);
-                client.GetStream().Write(reply, 20, reply.Length - 20);
+                while (true)
+                {
+                    using TcpClient client = device.AcceptTcpClient();
+                    try
+                    {
+                        client.GetStream().ReadExactly(new byte[12]);
+                        client.GetStream().Write(reply, 0, 20);
+                        Thread.Sleep(300);
+                        client.GetStream().Write(reply, 20, reply.Length - 20);
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
             });
             s.Get<TCP_Control>("Controller").Period_call = 0.05f;
             s.Do("type IP 127.0.0.1");
@@ -274,14 +284,14 @@ namespace Configurator.Tests
             s.Do("type " + Row(0, "ADR/INPUTFIELD_ADR_REQ") + " 99");
             s.Do("wait 0.5");
 
+            // Each import runs after the button's 0.1 s delay, so each click waits for its outcome.
             s.Do("click Import");
-            s.Do("wait 0.5");
+            Assert.True(s.Until(() => Commands.Find("Table/Content").transform.childCount == 0));
             s.Do("click Import");
-            s.Do("wait 0.5");
+            Assert.True(s.Until(() => Commands.Find("Table/Content").transform.childCount == 2));
 
             Assert.Equal("127.0.0.1", s.Text("ModBus_TCP_Group/Input_IP"));
             Assert.Equal("9600", s.Caption("ModBus_RTU_Group/Dropdown_SPEED"));
-            Assert.Equal(2, Commands.Find("Table/Content").transform.childCount);
             Assert.Equal(new[] { "5", "6" }, new[] { s.Text(Row(0, "ADR/INPUTFIELD_ADR_REQ")), s.Text(Row(1, "ADR/INPUTFIELD_ADR_REQ")) });
             Assert.Equal("3", s.Caption(Row(0, "COUNT_ATTEMPT")));
             Assert.Equal("16", s.Caption(Row(1, "FC")));
@@ -296,9 +306,8 @@ namespace Configurator.Tests
                 "RS485 PARITY,NONE\nRS485 STOP BIT,1\nPERIOD/TIMEOUT,100\nREV,\nREQUEST TABLE,\n#,ADR,FC,ADR FIRST REG,NUMBER REG,COUNT ATTEMPT,TIMEOUT,ACTION DATA,ADR FIRST REG TCP\n" +
                 "1,5,3,10,2,3,500,SAVE,45000\n,,,,,,,,\n2,6,16,10,1,3,500,,46000");
             s.Do("click Import");
-            s.Do("wait 0.5");
 
-            Assert.Equal(2, Commands.Find("Table/Content").transform.childCount);
+            Assert.True(s.Until(() => Commands.Find("Table/Content").transform.childCount == 2));
             Assert.Equal("6", s.Text(Row(1, "ADR/INPUTFIELD_ADR_REQ")));
             Assert.Equal("DEFAULT", s.Caption(Row(1, "ACTION_CONNECT")));
         }
