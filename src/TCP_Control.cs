@@ -20,8 +20,7 @@ public class TCP_Control : MonoBehaviour
     public TcpClient TCP_CLIENT;
     public NetworkStream TCP_CLIENT_stream;
     /// <summary>
-    /// The standard Modbus TCP port, though Open_ModbusTCP_Client passes 502 directly rather than
-    /// this field.
+    /// The standard Modbus TCP port, which Open_ModbusTCP_Client connects to.
     /// </summary>
     private int port = 502;
 
@@ -125,7 +124,7 @@ public class TCP_Control : MonoBehaviour
         {
             // Waits only 0.1 s for the connect. On a slow link this sets ERROR, and the next ticks
             // cycle through ERROR and NONE_CONNECT, retrying with a new client.
-            if (!TCP_CLIENT.BeginConnect(IP, 502, null,null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(0.1)))
+            if (!TCP_CLIENT.BeginConnect(IP, port, null,null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(0.1)))
             {
                 STATE = "ERROR";
                 return;
@@ -315,7 +314,7 @@ public class TCP_Control : MonoBehaviour
                     InterFaceControl.ARRAY_REQ[i].STATE = data_rx[(i * 2) + 10];
                 }
 
-                RECV_COMMAND_TCP = ("STATE_RECIEVED");
+                RECV_COMMAND_TCP = "STATE_RECIEVED";
             }
 
 
@@ -743,8 +742,7 @@ public class TCP_Control : MonoBehaviour
     public void RECV_INFO()
     {
 
-        string NAME1 = ("RECV_INFO");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "RECV_INFO";
 
         // MBAP header: transaction 0, protocol 0, length 6 (unit + function + address + count),
         // unit 0xFF. Function 3 then reads 16 holding registers from the address in bytes 8-9.
@@ -768,8 +766,7 @@ public class TCP_Control : MonoBehaviour
     public void RECV_STATE()
     {
 
-        string NAME1 = ("RECV_STATE");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "RECV_STATE";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
@@ -848,8 +845,7 @@ public class TCP_Control : MonoBehaviour
 
 
 
-        string NAME1 = ("RECV_REQ");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "RECV_REQ";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
@@ -878,8 +874,7 @@ public class TCP_Control : MonoBehaviour
         ADR_SETTINGS_MSB = (byte)(ADR >> 8);
         ADR_SETTINGS_LSB = (byte)(ADR);
 
-        string NAME1 = ("RECV_INPUT_BUF");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "RECV_INPUT_BUF";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
@@ -907,8 +902,7 @@ public class TCP_Control : MonoBehaviour
         ADR_SETTINGS_MSB = (byte)(ADR >> 8);
         ADR_SETTINGS_LSB = (byte)(ADR);
 
-        string NAME1 = ("RECV_OUTPUT_BUF");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "RECV_OUTPUT_BUF";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
@@ -931,8 +925,7 @@ public class TCP_Control : MonoBehaviour
     public void SEND_INFO()
     {
 
-        string NAME1 = ("SEND_INFO");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "SEND_INFO";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
@@ -1037,8 +1030,7 @@ public class TCP_Control : MonoBehaviour
         }
 
         //WRITE
-        string NAME1 = ("SEND_REQ");
-        SEND_COMMAND_TCP = NAME1;
+        SEND_COMMAND_TCP = "SEND_REQ";
 
         data_tx[0] = 0;
         data_tx[1] = 0;
