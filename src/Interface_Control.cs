@@ -401,13 +401,13 @@ public class Interface_Control : MonoBehaviour
 
     }
     /// <summary>
-    /// MAX_REQ is used here as a 100 ms delay before and after the export call.
+    /// Waits 100 ms before and after the export call.
     /// </summary>
     public async void BTN_EXPORT_CLICK()
     {
-        await Task.Delay(MAX_REQ);
+        await Task.Delay(100);
         Export_Control.Parsing_data_Export();
-        await Task.Delay(MAX_REQ);
+        await Task.Delay(100);
         INFO_POPUP_TEXT.text = "Экспорт завершен";
         INFO_POPUP.SetActive(true);
         await Task.Delay(1000);
@@ -415,9 +415,9 @@ public class Interface_Control : MonoBehaviour
     }
     public async void BTN_IMPORT_CLICK()
     {
-        await Task.Delay(MAX_REQ);
+        await Task.Delay(100);
         Import_Control.Parsing_data_Import();
-        await Task.Delay(MAX_REQ);
+        await Task.Delay(100);
     }
 
     public void BTN_ADD_REQ()
@@ -433,7 +433,7 @@ public class Interface_Control : MonoBehaviour
         // BTN_SAVE_REQUESTS does.
         while (TCP_CONTROL.STATE_UI != "INFO_SENDED" && TCP_CONTROL.STATE_UI != "INFO_NOT_SENDED")
         {
-            await Task.Delay(MAX_REQ);
+            await Task.Delay(100);
         }
         if (TCP_CONTROL.STATE_UI == "INFO_SENDED")
         {
@@ -455,7 +455,7 @@ public class Interface_Control : MonoBehaviour
         // waits forever and the popup stays open.
         while (TCP_CONTROL.STATE_UI != "REQ_SENDED" && TCP_CONTROL.STATE_UI != "REQ_NOT_SENDED")
         {
-            await Task.Delay(MAX_REQ);
+            await Task.Delay(100);
         }
         if (TCP_CONTROL.STATE_UI == "REQ_SENDED")
         {
