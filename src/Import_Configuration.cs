@@ -31,7 +31,7 @@ public class Import_Configuration : MonoBehaviour
     /// Raw text fields of each request row, held between the two import calls; parsed to int only
     /// when rows are added to the table.
     /// </summary>
-    public MODBUS_TCP_REQ[] ARRAY_req = new MODBUS_TCP_REQ[100];
+    public MODBUS_TCP_REQ[] ARRAY_req = new MODBUS_TCP_REQ[MAX_REQ];
 
     private string filename;
     private string config_string;
