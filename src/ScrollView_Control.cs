@@ -378,14 +378,12 @@ public class ScrollView_Control : MonoBehaviour
     }
     public void onClick_Delete_REQ(Text number_text)
     {
-        int child = 0;
-        child = int.Parse(number_text.text) - 1;
+        int child = int.Parse(number_text.text) - 1;
         DELETE_REQ(child);
     }
     public void onClick_Up_REQ(Text number_text)
     {
-        int child = 0;
-        child = int.Parse(number_text.text) - 1;
+        int child = int.Parse(number_text.text) - 1;
         GameObject REQ = content.transform.GetChild(child).gameObject;
         int MY_siblingIndex = REQ.transform.GetSiblingIndex();
         if (MY_siblingIndex == 0) return;
@@ -394,8 +392,7 @@ public class ScrollView_Control : MonoBehaviour
     public void onClick_Down_REQ(Text number_text)
     {
         childCount = content.transform.childCount;
-        int child = 0;
-        child = int.Parse(number_text.text) - 1;
+        int child = int.Parse(number_text.text) - 1;
         GameObject REQ = content.transform.GetChild(child).gameObject;
         int MY_siblingIndex = REQ.transform.GetSiblingIndex();
         // A sibling index never equals childCount, so this return never triggers. On the last row,
@@ -492,7 +489,7 @@ public class ScrollView_Control : MonoBehaviour
                 else
                 {
                     textMessage_ADR_FR.GetComponent<RawImage>().color = Color_cell;
-                    byte[] x = BitConverter.GetBytes((UInt32)UInt32.Parse(textMessage_ADR_FR.text));
+                    byte[] x = BitConverter.GetBytes(UInt32.Parse(textMessage_ADR_FR.text));
                     InterFaceControl.ARRAY_REQ[i].ADR_FIRST_REG = x[0] + (x[1] << 8);
                 }
             }
@@ -523,7 +520,7 @@ public class ScrollView_Control : MonoBehaviour
                 else
                 {
                     COUNT_REG.GetComponent<RawImage>().color = Color_cell;
-                    byte[] x = BitConverter.GetBytes((UInt32)UInt32.Parse(COUNT_REG.text));
+                    byte[] x = BitConverter.GetBytes(UInt32.Parse(COUNT_REG.text));
                     InterFaceControl.ARRAY_REQ[i].NUMBER_REG = x[0] + (x[1] << 8);
                 }
             }
