@@ -220,26 +220,26 @@ public class Firmware_Loader : MonoBehaviour
            
             STATE = "WAIT RECIEVE";
             LEN_MESSAGE_RX = 0;
-            int numberOfBytesRead = 0;
-            int lenReq = 0;
+            int LEN_ARRAY = 0;
+            int timeout_count = 0;
             while (!FW_TCP_CLIENT_stream.DataAvailable)
             {
 
                 await Task.Delay(1);
-                if (lenReq > 10000)
+                if (timeout_count > 10000)
                 {
                     STATE = "ERROR_TIMEOUT_RX";
                     return;
                 }
 
-                lenReq++;
+                timeout_count++;
 
             }
 
 
-            numberOfBytesRead = data_rx.Length;
-            Array.Clear(data_rx, 0, numberOfBytesRead);
-            LEN_MESSAGE_RX = FW_TCP_CLIENT_stream.Read(data_rx, 0, numberOfBytesRead);
+            LEN_ARRAY = data_rx.Length;
+            Array.Clear(data_rx, 0, LEN_ARRAY);
+            LEN_MESSAGE_RX = FW_TCP_CLIENT_stream.Read(data_rx, 0, LEN_ARRAY);
 
             if(SEND_COMMAND_TCP == "GET_INFO")
             {
@@ -784,33 +784,30 @@ public async void TCP_Client_Active()
         {
             throw new FormatException("MAC");
         }
-        string[] hexByte = firmwareControl.InputField_MAC.text.Split('.');
-        byte[] byteBuffer = new byte[hexByte.Length];
-        for (int i = 0; i < hexByte.Length; ++i)
+        string[] macParts = firmwareControl.InputField_MAC.text.Split('.');
+        for (int i = 0; i < macParts.Length; ++i)
         {
-        FW_INFO.MACAddr_flash[i] = byte.Parse(hexByte[i]);
+        FW_INFO.MACAddr_flash[i] = byte.Parse(macParts[i]);
         }
 
        if(firmwareControl.InputField_REV_APP.text.Length > 7)
         {
             throw new FormatException("REV_APP");
         }
-        string[] hexByte_1 = firmwareControl.InputField_REV_APP.text.Split('.');
-        byte[] byteBuffer_1 = new byte[hexByte_1.Length];
-        for (int i = 0; i < hexByte_1.Length; ++i)
+        string[] revAppParts = firmwareControl.InputField_REV_APP.text.Split('.');
+        for (int i = 0; i < revAppParts.Length; ++i)
         {
-        FW_INFO.REV_APP[i] =byte.Parse(hexByte_1[i]);
+        FW_INFO.REV_APP[i] =byte.Parse(revAppParts[i]);
         }
 
          if(firmwareControl.InputField_REV_BOOT.text.Length > 7)
         {
             throw new FormatException("REV_BOOT");
         }
-        string[] hexByte_2 = firmwareControl.InputField_REV_BOOT.text.Split('.');
-        byte[] byteBuffer_2 = new byte[hexByte_2.Length];
-        for (int i = 0; i < hexByte_2.Length; ++i)
+        string[] revBootParts = firmwareControl.InputField_REV_BOOT.text.Split('.');
+        for (int i = 0; i < revBootParts.Length; ++i)
         {
-        FW_INFO.REV_BOOT[i] = byte.Parse(hexByte_2[i]);
+        FW_INFO.REV_BOOT[i] = byte.Parse(revBootParts[i]);
         }
 
 
