@@ -107,7 +107,7 @@ public class Settings_Control : MonoBehaviour
         {
             // Each octet goes to every second byte of data_tx, starting at 14 for the IP, 22 for
             // the mask and 30 for the gateway.
-            string[] str = new string[10];
+            string[] str;
             try
             {
                 str = IP_STR.Split('.');
@@ -143,7 +143,7 @@ public class Settings_Control : MonoBehaviour
         //CHECK_MASK_ADDRESS
         try
         {
-            string[] str = new string[10];
+            string[] str;
             try
             {
                 str = MASK_STR.Split('.');
@@ -172,7 +172,7 @@ public class Settings_Control : MonoBehaviour
         //CHECK_GATEWAY_ADDRESS
         try
         {
-            string[] str = new string[10];
+            string[] str;
             try
             {
                 str = GATEWAY_STR.Split('.');
@@ -204,7 +204,7 @@ public class Settings_Control : MonoBehaviour
             return STATE_CHECK_SETTINGS;
         }
 
-        byte[] data_setting = new byte[2];
+        byte[] data_setting;
 
         // BitConverter.GetBytes returns the bytes in machine order. On a little-endian machine [0]
         // is the low byte, so each value goes out high byte first in two bytes. For example, 9600
